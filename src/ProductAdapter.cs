@@ -195,7 +195,7 @@ public sealed class ProductAdapter : IProductAdapter
   // Parses the finding's Value, not its registry path, so the file path must start that value. A
   // service finding's "Start=… • path" text does not match the pattern.
   var file=ExtractExecutable(target?.Value??"");if(file is null||!File.Exists(file))return new(false,"The selected value does not resolve to an existing executable, DLL, driver or script.","");
-  await using var s=File.OpenRead(file);var hash=Convert.ToHexString(await SHA256.HashDataAsync(s,ct));var info=System.Diagnostics.FileVersionInfo.GetVersionInfo(file);
+  using var s=File.OpenRead(file);var hash=Convert.ToHexString(await SHA256.HashDataAsync(s,ct));var info=System.Diagnostics.FileVersionInfo.GetVersionInfo(file);
   // Single quotes are doubled because the path is placed inside a PowerShell single-quoted
   // literal. Only the returned Status text is kept.
   var sig=await Command.Ps("(Get-AuthenticodeSignature -LiteralPath '"+file.Replace("'","''")+"').Status",ct);
