@@ -43,6 +43,23 @@ public class AdapterTests
  }
 
  [Fact]
+ public async Task Scan_reviews_missing_install_folders_services_and_app_paths_but_not_driver_paths()
+ {
+  const string Windows=@"Software\Microsoft\Windows\CurrentVersion\";
+  using(var k=Registry.LocalMachine.CreateSubKey(Windows+@"Uninstall\rf-gone")){k.SetValue("DisplayName","Rf Gone");k.SetValue("InstallLocation","/nonexistent/rf");}
+  using(var k=Registry.LocalMachine.CreateSubKey(Windows+@"Uninstall\rf-unnamed"))k.SetValue("Publisher","Rf");
+  using(var k=Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\rf-service"))k.SetValue("ImagePath","/nonexistent/rf/service.exe");
+  using(var k=Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\rf-driver"))k.SetValue("ImagePath",@"/nonexistent/System32\drivers\rf.sys");
+  using(var k=Registry.LocalMachine.CreateSubKey(Windows+@"App Paths\rf.exe"))k.SetValue("","/nonexistent/rf.exe");
+  using(var k=Registry.LocalMachine.CreateSubKey(Windows+@"Shell Extensions\Approved"))k.SetValue("{rf}","Rf Extension");
+  var findings=(await adapter.ScanAsync(new())).Findings;
+  (string,string) Of(string name){var f=findings.First(x=>x.Name==name);return (f.Status,f.Severity);}
+  Assert.Equal(("Missing location","Review"),Of("Rf Gone"));Assert.DoesNotContain(findings,f=>f.Path.Contains("rf-unnamed"));
+  Assert.Equal(("Path review","Review"),Of("rf-service"));Assert.Equal(("Registered","Info"),Of("rf-driver"));
+  Assert.Equal(("Orphan candidate","Review"),Of("rf.exe"));Assert.Equal("{rf}",findings.First(f=>f.Name=="Rf Extension").Value);
+ }
+
+ [Fact]
  public async Task Configured_root_lists_its_values_an_unknown_root_warns_and_the_root_is_kept()
  {
   Assert.Equal(new[]{"Alpha","Beta"},(await Seed("Scope",("Alpha","1"),("Beta","2"))).Select(f=>f.Name).OrderBy(n=>n));
@@ -65,6 +82,7 @@ public class AdapterTests
   Assert.Contains("Added: 1\r\nRemoved: 1\r\n",compare.Output);
   foreach(var (sign,name) in new[]{("+","Added"),("-","Removed"),("~","Changed")})Assert.Contains($"{sign} Configured scope|HKCU\\{Tests}Compare::{name}",compare.Output);
   // A Root that repeats a scanned key gives the same paths under another category.
+  using(var run=Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))run.SetValue("RfCompared","x");
   Assert.True((await adapter.RunAsync("compare",null,new(@"HKCU\Software\Microsoft\Windows\CurrentVersion\Run"))).Success);
  }
 
