@@ -55,12 +55,18 @@ public sealed class ProductAdapter : IProductAdapter
  }
  /// <summary>
  /// Any exception from a tool becomes a failed ToolResult carrying its message, so callers never
- /// see a throw. "snapshot" and "compare" each run a fresh full scan first.
+ /// see a throw. "snapshot" and "compare" each run a fresh full scan first and fail when it stops
+ /// with an Error.
  /// </summary>
  public async Task<ToolResult> RunAsync(string toolId,Finding? target,ForgeSettings settings,CancellationToken ct=default)
  {
-  try{return toolId switch{"snapshot"=>SaveBaseline(await ScanAsync(settings,ct)),"compare"=>Compare(await ScanAsync(settings,ct)),"inspect-key"=>await InspectKey(target,ct),"permissions"=>await Permissions(target,ct),"file-evidence"=>await FileEvidence(target,ct),"export-finding"=>ExportFinding(target),"backup-key"=>await BackupTarget(target,ct),"delete-value"=>await DeleteValue(target,ct),"restore-latest"=>await RestoreLatest(ct),"create-restore-point"=>await CreateRestorePoint(ct),"open-restore"=>OpenProcess("rstrui.exe","System Restore opened."),"open-regedit"=>OpenRegedit(),_=>new(false,"Unknown tool.","")};}catch(Exception e){return new(false,e.Message,"");}
+  try{return toolId switch{"snapshot"=>SaveBaseline(Completed(await ScanAsync(settings,ct))),"compare"=>Compare(Completed(await ScanAsync(settings,ct))),"inspect-key"=>await InspectKey(target,ct),"permissions"=>await Permissions(target,ct),"file-evidence"=>await FileEvidence(target,ct),"export-finding"=>ExportFinding(target),"backup-key"=>await BackupTarget(target,ct),"delete-value"=>await DeleteValue(target,ct),"restore-latest"=>await RestoreLatest(ct),"create-restore-point"=>await CreateRestorePoint(ct),"open-restore"=>OpenProcess("rstrui.exe","System Restore opened."),"open-regedit"=>OpenRegedit(),_=>new(false,"Unknown tool.","")};}catch(Exception e){return new(false,e.Message,"");}
  }
+ /// <summary>
+ /// A scan that stopped early holds only part of the findings, so it must not become a baseline or
+ /// be compared as if the rest had been removed.
+ /// </summary>
+ private static ScanSnapshot Completed(ScanSnapshot snapshot)=>snapshot.Error is null?snapshot:throw new InvalidOperationException("The registry scan did not complete: "+snapshot.Error);
  /// <summary>
  /// Adds one finding per value of a single key. Nothing is added when the key does not exist in the
  /// requested view.
@@ -176,10 +182,10 @@ public sealed class ProductAdapter : IProductAdapter
   Directory.CreateDirectory(Backups);var file=Path.Combine(Backups,$"{Safe(Path.GetFileName(path))}-{DateTime.Now:yyyyMMdd-HHmmss}.reg");
   // /y overwrites an existing file, so two backups of the same key within one second share one
   // file. On failure, Command.Run's own result is passed back unchanged.
-  var result=await Command.Run("reg.exe",$"export \"{HiveName(hive)}\\{path}\" \"{file}\" /y",ct);return result.Success?new(true,"Registry key backed up.",file):result;
+  var result=await Command.Run("reg.exe",$"export \"{HiveName(hive)}\\{path}\" \"{file}\" /y /reg:{(view==RegistryView.Registry32?32:64)}",ct);return result.Success?new(true,"Registry key backed up.",file):result;
  }
  private static async Task<ToolResult> InspectKey(Finding? target,CancellationToken ct)
- {if(!TryTarget(target,out var hive,out var view,out var path,out _))return new(false,"Select a registry finding first.","");return await Command.Run("reg.exe",$"query \"{HiveName(hive)}\\{path}\"",ct);}
+ {if(!TryTarget(target,out var hive,out var view,out var path,out _))return new(false,"Select a registry finding first.","");return await Command.Run("reg.exe",$"query \"{HiveName(hive)}\\{path}\" /reg:{(view==RegistryView.Registry32?32:64)}",ct);}
  /// <summary>
  /// Opens the key read-only in the finding's view. The SDDL covers owner, group, DACL and SACL; any
  /// read failure is returned as a message instead of being thrown.

@@ -77,6 +77,8 @@ public class AdapterTests
   await Seed("Compare",("Kept","1"),("Removed","2"),("Changed","3"));
   var snapshot=await adapter.RunAsync("snapshot",null,settings);
   Assert.True(File.Exists(snapshot.Output));Assert.Matches(@"^Saved baseline with \d+ findings\.$",snapshot.Message);
+  // A scan stopped by the token is neither saved over the baseline nor compared with it.
+  foreach(var id in new[]{"snapshot","compare"})Assert.StartsWith("The registry scan did not complete",(await adapter.RunAsync(id,null,settings,new CancellationToken(true))).Message);
   using(var k=Registry.CurrentUser.OpenSubKey(Tests+"Compare",true)!){k.DeleteValue("Removed");k.SetValue("Changed","4");k.SetValue("Added","5");}
   var compare=await adapter.RunAsync("compare",null,settings);
   Assert.Contains("Added: 1\r\nRemoved: 1\r\n",compare.Output);

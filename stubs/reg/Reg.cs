@@ -1,7 +1,8 @@
 /*
  * Stand-in for Windows' reg.exe, for the three commands RegistryForge Ultimate sends: query, export
  * and import. It works on the registry that Microsoft.Win32.Registry opens, the one the program
- * scans (under Mono, Mono's file-backed registry). Exit code 0 on success, 1 with an ERROR line.
+ * scans (under Mono, Mono's file-backed registry), in the view that /reg:32 or /reg:64 asks for.
+ * Exit code 0 on success, 1 with an ERROR line.
  */
 using System.Text;
 using Microsoft.Win32;
@@ -10,9 +11,11 @@ namespace RegistryForgeUltimate.Stubs;
 
 public static class Reg
 {
+ private static RegistryView view=RegistryView.Default;
  public static int Main(string[] args)
  {
   try{
+   foreach(var a in args)if(a.Equals("/reg:32",StringComparison.OrdinalIgnoreCase))view=RegistryView.Registry32;else if(a.Equals("/reg:64",StringComparison.OrdinalIgnoreCase))view=RegistryView.Registry64;
    switch(args.FirstOrDefault()?.ToLowerInvariant())
    {
     case "query" when args.Length>1:return Query(args[1]);
@@ -76,8 +79,8 @@ public static class Reg
  private static RegistryKey? Open(string path,bool create)
  {
   int slash=path.IndexOf('\\');string sub=slash<0?"":path.Substring(slash+1);
-  var hive=(slash<0?path:path.Substring(0,slash)).ToUpperInvariant()switch{"HKCU" or "HKEY_CURRENT_USER"=>Registry.CurrentUser,"HKLM" or "HKEY_LOCAL_MACHINE"=>Registry.LocalMachine,"HKCR" or "HKEY_CLASSES_ROOT"=>Registry.ClassesRoot,"HKU" or "HKEY_USERS"=>Registry.Users,"HKCC" or "HKEY_CURRENT_CONFIG"=>Registry.CurrentConfig,_=>throw new ArgumentException("Invalid key name.")};
-  return create?hive.CreateSubKey(sub):hive.OpenSubKey(sub);
+  var hive=(slash<0?path:path.Substring(0,slash)).ToUpperInvariant()switch{"HKCU" or "HKEY_CURRENT_USER"=>RegistryHive.CurrentUser,"HKLM" or "HKEY_LOCAL_MACHINE"=>RegistryHive.LocalMachine,"HKCR" or "HKEY_CLASSES_ROOT"=>RegistryHive.ClassesRoot,"HKU" or "HKEY_USERS"=>RegistryHive.Users,"HKCC" or "HKEY_CURRENT_CONFIG"=>RegistryHive.CurrentConfig,_=>throw new ArgumentException("Invalid key name.")};
+  using var root=RegistryKey.OpenBaseKey(hive,view);return create?root.CreateSubKey(sub):root.OpenSubKey(sub);
  }
  private static int Missing(){Console.Error.WriteLine("ERROR: The system was unable to find the specified registry key or value.");return 1;}
  private static string TypeName(RegistryValueKind kind)=>kind switch{RegistryValueKind.ExpandString=>"REG_EXPAND_SZ",RegistryValueKind.Binary=>"REG_BINARY",RegistryValueKind.DWord=>"REG_DWORD",RegistryValueKind.MultiString=>"REG_MULTI_SZ",RegistryValueKind.QWord=>"REG_QWORD",_=>"REG_SZ"};
