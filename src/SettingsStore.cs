@@ -9,7 +9,7 @@ namespace RegistryForgeUltimate;
 public static class SettingsStore
 {
  public static string DataDirectory=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"RegistryForge Ultimate");
- private static string File=>Path.Combine(DataDirectory,"settings.json");
- public static ForgeSettings Load()=>System.IO.File.Exists(File)?JsonSerializer.Deserialize<ForgeSettings>(System.IO.File.ReadAllText(File))??new():new();
- public static void Save(ForgeSettings settings){Directory.CreateDirectory(DataDirectory);System.IO.File.WriteAllText(File,JsonSerializer.Serialize(settings));}
+ private static string SettingsFile=>Path.Combine(DataDirectory,"settings.json");
+ public static ForgeSettings Load()=>File.Exists(SettingsFile)?JsonSerializer.Deserialize<ForgeSettings>(File.ReadAllText(SettingsFile))??new():new();
+ public static void Save(ForgeSettings settings){Directory.CreateDirectory(DataDirectory);File.WriteAllText(SettingsFile,JsonSerializer.Serialize(settings));}
 }
