@@ -157,7 +157,7 @@ public sealed class ProductAdapter : IProductAdapter
  /// </summary>
  private static ToolResult SaveBaseline(ScanSnapshot snapshot){Directory.CreateDirectory(SettingsStore.DataDirectory);File.WriteAllText(Baseline,JsonSerializer.Serialize(snapshot,Json));return new(true,$"Saved baseline with {snapshot.Findings.Count} findings.",Baseline);}
  /// <summary>
- /// Compares findings by Key and Value only. The example below is traced through the code.
+ /// Compares findings by Key and Value only.
  /// </summary>
  private static ToolResult Compare(ScanSnapshot current)
  {
